@@ -38,13 +38,13 @@ public partial class MainWindow : Window
         InitializeComponent();
         this.Title = BuildInfo.AppTitle;
         VersionText.Text = "V3.5";
-        if (string.IsNullOrEmpty(BuildInfo.ChannelLabel))
+        if (string.IsNullOrEmpty(BuildInfo.Channel))
         {
             ChannelPill.Visibility = Visibility.Collapsed;
         }
         else
         {
-            ChannelText.Text = BuildInfo.ChannelLabel;
+            ChannelText.Text = BuildInfo.Channel;
         }
         this.Title += LicenseService.Instance.TitleSuffix;
 
@@ -197,9 +197,9 @@ public partial class MainWindow : Window
             this.Title = BuildInfo.AppTitle + LicenseService.Instance.TitleSuffix;
             return;
         }
-        // Only these five outcomes close the window. Network errors and any other failure leave
+        // Only these four outcomes close the window. Network errors and any other failure leave
         // the app running to retry on the next tick.
-        bool kick = r.Check is LicenseCheck.TokenInvalid or LicenseCheck.TokenReplaced or LicenseCheck.AccountDisabled or LicenseCheck.Expired or LicenseCheck.DeviceMismatch;
+        bool kick = r.Check is LicenseCheck.NeedActivate or LicenseCheck.Revoked or LicenseCheck.Expired or LicenseCheck.DeviceMismatch;
         if (kick)
         {
             // The timer is stopped before the modal box, because ticks can still fire while the

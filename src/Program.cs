@@ -10,7 +10,9 @@
 using Microsoft.Web.WebView2.Core;
 using TikTokLiveAssistant.Services;
 using System.Diagnostics;
+using System.IO;
 using System.Text.Json;
+using System.Windows.Forms;
 
 namespace TikTokLiveAssistant;
 
@@ -80,7 +82,7 @@ static class Program {
 
         // 无参数或 "ui" 都启动 WPF 桌面应用
         if (mode is "" or "ui" or "app")
-            return new App().Run();
+            return RunApp();
         // Any failure while setting the console encoding is ignored so the probe still runs.
         try { Console.OutputEncoding = System.Text.Encoding.UTF8; } catch { }
 
@@ -133,6 +135,13 @@ static class Program {
         Log("exit=" + exitCode);
         return exitCode;
     }
+
+    /// <summary>
+    /// Kept out of Main so that a runtime without WPF (Mono) only loads PresentationFramework when
+    /// the desktop app is really started, not when Main is compiled.
+    /// </summary>
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+    static int RunApp() => new App().Run();
 
     // ---------- 公共：打开独立 profile ----------
     static async Task<(AccountSession session, CoreWebView2 core)> OpenAsync(Microsoft.Web.WebView2.WinForms.WebView2 web, string accountId)

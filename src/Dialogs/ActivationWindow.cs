@@ -14,6 +14,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using TikTokLiveAssistant.Services;
 using TikTokLiveAssistant.Services.Licensing;
 using MediaBrush = System.Windows.Media.Brush;
 using MessageBox = System.Windows.MessageBox;
@@ -122,11 +123,11 @@ public sealed class ActivationWindow : Window
         {
             Text = "激活 TikTok无人直播助手", FontSize = 22, FontWeight = FontWeights.Bold, Foreground = Ink,
         });
-        // The channel part, with its leading space, is added only when AppVersion.Channel is
+        // The channel part, with its leading space, is added only when BuildInfo.Channel is
         // non-empty, so an empty channel leaves no stray space before the separator.
         titleCol.Children.Add(new TextBlock
         {
-            Text = "V" + AppVersion.Display + (string.IsNullOrEmpty(AppVersion.Channel) ? "" : " " + AppVersion.Channel) + "｜永久授权 · 一卡一机",
+            Text = "V" + BuildInfo.Version + (string.IsNullOrEmpty(BuildInfo.Channel) ? "" : " " + BuildInfo.Channel) + "｜永久授权 · 一卡一机",
             FontSize = 12.5, Foreground = Muted, Margin = new Thickness(0, 6, 0, 0),
         });
         Grid.SetColumn(titleCol, 1);

@@ -534,7 +534,7 @@ public sealed class MainViewModel : ObservableObject
 
             // Waits up to 90 seconds for a push URL. The outcome also carries the diagnostic
             // traces, the final page URL, the navigation status and a summary.
-            var outcome = await session.CapturePushAsync(maxWait: TimeSpan.FromSeconds(90));
+            var outcome = await session.CapturePushAsync(timeout: TimeSpan.FromSeconds(90));
             string? push = outcome.PushUrl;
 
             // 诊断：把每一条尝试都打出来

@@ -1,0 +1,45 @@
+/*
+ * ICommand over an async delegate. While the task runs the command reports it cannot execute, so
+ * a second click does not start it twice. An exception from the task goes to OnError instead of
+ * escaping the async void Execute.
+ */
+using System.Windows.Input;
+
+namespace TikTokLiveAssistant.ViewModels;
+
+/// <summary>异步命令：执行期间禁用，异常交给 OnError。</summary>
+public sealed class AsyncRelayCommand : ICommand
+{
+    private readonly Func<Task> _execute;
+    private readonly Func<bool>? _canExecute;
+    private bool _running;
+
+    public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
+    {
+        _execute = execute;
+        _canExecute = canExecute;
+    }
+
+    /// <summary>任务抛出的异常交给它；为空时异常被吞掉。</summary>
+    public Action<Exception>? OnError { get; set; }
+
+    public event EventHandler? CanExecuteChanged;
+
+    public bool CanExecute(object? parameter) => !_running && (_canExecute?.Invoke() ?? true);
+
+    public async void Execute(object? parameter)
+    {
+        if (!CanExecute(parameter)) return;
+        _running = true;
+        RaiseCanExecuteChanged();
+        try { await _execute(); }
+        catch (Exception ex) { OnError?.Invoke(ex); }
+        finally
+        {
+            _running = false;
+            RaiseCanExecuteChanged();
+        }
+    }
+
+    public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
+}
