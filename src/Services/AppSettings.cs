@@ -4,10 +4,13 @@
  */
 using System.IO;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace TikTokLiveAssistant.Services;
 
 /// <summary>应用设置（存 settings.json）</summary>
+// WindowLeft/WindowTop 默认 NaN：不允许 NaN 的话整份设置都存不下、读不回
+[JsonNumberHandling(JsonNumberHandling.AllowNamedFloatingPointLiterals)]
 public sealed class AppSettings
 {
     public string ProxyAddress { get; set; } = "";
