@@ -7,6 +7,9 @@ using System.Diagnostics;
 using System.IO;
 using Xunit;
 
+// 每个测试都起真浏览器：一个一个跑
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace TikTokLiveAssistant.Tests;
 
 public sealed class ProgramModeTests
@@ -26,7 +29,7 @@ public sealed class ProgramModeTests
 }
 
 /// <summary>一次 `mono LiveAssistant.exe …` 运行。</summary>
-internal sealed class ProgramRun
+public sealed class ProgramRun
 {
     public string Folder { get; private set; } = "";
     public int ExitCode { get; private set; }
