@@ -11,7 +11,7 @@ static class Compat
     extension(Environment)
     {
         /// <summary>开机以来的毫秒数，单调递增（Stopwatch 计时，不受改系统时间影响）。</summary>
-        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() * 1000 / System.Diagnostics.Stopwatch.Frequency;
+        public static long TickCount64 => System.Diagnostics.Stopwatch.GetTimestamp() / (System.Diagnostics.Stopwatch.Frequency / 1000);
     }
 
     extension(ObjectDisposedException)

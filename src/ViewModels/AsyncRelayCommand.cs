@@ -1,18 +1,16 @@
 /*
- * ICommand over an async delegate. While the task runs the command reports it cannot execute, so
- * a second click does not start it twice. An exception from the task goes to OnError instead of
- * escaping the async void Execute.
+ * ICommand over an async delegate. An exception from the task goes to OnError instead of escaping
+ * the async void Execute. CanExecuteChanged is raised only when RaiseCanExecuteChanged is called.
  */
 using System.Windows.Input;
 
 namespace TikTokLiveAssistant.ViewModels;
 
-/// <summary>异步命令：执行期间禁用，异常交给 OnError。</summary>
+/// <summary>异步命令：异常交给 OnError。</summary>
 public sealed class AsyncRelayCommand : ICommand
 {
     private readonly Func<Task> _execute;
     private readonly Func<bool>? _canExecute;
-    private bool _running;
 
     public AsyncRelayCommand(Func<Task> execute, Func<bool>? canExecute = null)
     {
@@ -25,20 +23,12 @@ public sealed class AsyncRelayCommand : ICommand
 
     public event EventHandler? CanExecuteChanged;
 
-    public bool CanExecute(object? parameter) => !_running && (_canExecute?.Invoke() ?? true);
+    public bool CanExecute(object? parameter) => _canExecute?.Invoke() ?? true;
 
     public async void Execute(object? parameter)
     {
-        if (!CanExecute(parameter)) return;
-        _running = true;
-        RaiseCanExecuteChanged();
         try { await _execute(); }
         catch (Exception ex) { OnError?.Invoke(ex); }
-        finally
-        {
-            _running = false;
-            RaiseCanExecuteChanged();
-        }
     }
 
     public void RaiseCanExecuteChanged() => CanExecuteChanged?.Invoke(this, EventArgs.Empty);
