@@ -102,9 +102,11 @@ public sealed class BrowserSwitcher : IBrowserPane, IDisposable
         core.NewWindowRequested += HandleNewWindowRequested;
 
         // Stored only after the core is ready and its events are wired, so TryGetSession never
-        // returns a session whose core is not yet ready.
+        // returns a session whose core is not yet ready. Show runs again once the view is stored,
+        // since it only makes stored views Visible.
         _views[accountId] = view;
         _sessions[accountId] = session;
+        Show(accountId);
         Raise("浏览器就绪 " + core.Environment.BrowserVersionString);
 
         // Restoring happens after the session is stored, so a false result (no saved cookies)

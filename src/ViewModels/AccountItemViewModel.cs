@@ -22,9 +22,9 @@ public sealed class AccountItemViewModel : ObservableObject
     public string Name
     {
         get => _name;
-        // Initial is computed from _name, so its change is raised only when Set reports that the
-        // name actually changed.
-        set { if (Set(ref _name, value)) OnPropertyChanged(nameof(Initial)); }
+        // Initial and Title are computed from _name, so their changes are raised only when Set
+        // reports that the name actually changed.
+        set { if (Set(ref _name, value)) { OnPropertyChanged(nameof(Initial)); OnPropertyChanged(nameof(Title)); } }
     }
 
     private string _note;

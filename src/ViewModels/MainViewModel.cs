@@ -338,6 +338,7 @@ public sealed class MainViewModel : ObservableObject
         // after trimming.
         if (string.IsNullOrWhiteSpace(entered) || entered.Trim() == acc.Name) return;
         acc.Name = entered.Trim();
+        RefreshPanels();
         await PersistAsync();
         Log($"账号改名为「{acc.Name}」");
     }
@@ -582,6 +583,7 @@ public sealed class MainViewModel : ObservableObject
                 // the panel. Only the address part is copied to the clipboard.
                 acc.MarkPush(push, DateTimeOffset.Now);
                 RefreshPanels();
+                RefreshCommands();
                 TryCopy(PushAddressOf(push));   // 抓到就自动复制
                 var saved = await session.SaveAsync();   // 把本次拿到的 cookie 一并落盘
                 if (saved > 0) Log($"{acc.Name}：已自动保存 {saved} 条 cookie");
@@ -813,8 +815,9 @@ public sealed class MainViewModel : ObservableObject
         // 每个账号跑完立刻落状态，最后才统一保存一次账号表
         int ok = 0, bad = 0, err = 0;
         // One scheduler job runs per account, and Task.WhenAll waits for all of them. Session
-        // creation, cookie export and row updates go through OnUi. The counters use Interlocked
-        // because several jobs run concurrently.
+        // creation, cookie export, the login check and row updates go through OnUi, since a job
+        // that waited for a slot resumes on a pool thread. The counters use Interlocked because
+        // several jobs run concurrently.
         await Task.WhenAll(list.Select(acc =>
             _scheduler.RunAsync(async ct =>
             {
@@ -822,7 +825,7 @@ public sealed class MainViewModel : ObservableObject
                 {
                     var session = await OnUi(() => _pane.EnsureSessionAsync(acc.Id, ct));
                     var cookies = await OnUi(async () => await CookieStore.ExportAsync(session.Core));
-                    var logged = await session.IsLoggedInAsync();
+                    var logged = await OnUi(async () => await session.IsLoggedInAsync());
                     await OnUi(() =>
                     {
                         if (logged) acc.MarkLogin(DateTimeOffset.Now, cookies.Count);
