@@ -42,7 +42,7 @@ namespace TikTokLiveAssistant.Services
     if (!o || typeof o !== 'object' || d > 6) return '';
     var keys = Object.keys(o);
     for (var i = 0; i < keys.length; i++) {
-      var k = keys[i].toLowerCase(), v = o[k];
+      var k = keys[i].toLowerCase(), v = o[keys[i]];
       if (typeof v === 'string' && v && (k === 'uniqueid' || k === 'unique_id' || k === 'username')) return v;
       var r = pick(v, d + 1);
       if (r) return r;

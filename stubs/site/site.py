@@ -143,7 +143,7 @@ class Handler(BaseHTTPRequestHandler):
         if path == "/passport/web/account/info/":
             if not user:
                 return self.reply(200, {"message": "error", "data": {"description": "session expired, please sign in again", "error_code": 5}})
-            return self.reply(200, {"message": "success", "data": {"user_id": USERS[user]["id"], "username": user}})
+            return self.reply(200, {"message": "success", "data": {"user_id": USERS[user]["id"], "uniqueId": user}})
         if path == "/live":
             with LOCK:
                 names = sorted(USERS)

@@ -110,6 +110,7 @@ public sealed class SiteModeTests : IClassFixture<SignedInSite>
     {
         var root = Fresh();
         string? resolved = null, key = null;
+        var logs = new List<string>();
         CaptureOutcome? outcome = null;
         Exception? error = null;
         var ui = new Thread(() =>
@@ -128,6 +129,7 @@ public sealed class SiteModeTests : IClassFixture<SignedInSite>
                     key = await _site.ScanAsync("carol_live");
                     for (var i = 0; i < 30 && !await session.IsLoggedInAsync(); i++) await Task.Delay(500);
 
+                    session.Log = logs.Add;
                     session.HandleHint = "小号";
                     session.FallbackStartUrl = "https://www.tiktok.com/tiktokstudio";
                     session.OnHandleResolved = h => { resolved = h; return Task.CompletedTask; };
@@ -144,6 +146,7 @@ public sealed class SiteModeTests : IClassFixture<SignedInSite>
 
         Assert.Null(error);
         Assert.Equal("carol_live", resolved);
+        Assert.Contains("从登录态读到用户名 @carol_live（不用再识别）", logs);
         Assert.Equal("rtmp://push.tiktok.com/stage/" + key, outcome!.PushUrl);
         Assert.Equal(("https://www.tiktok.com/@carol_live/live", 200), (outcome.FinalUrl, outcome.NavStatus));
     }
