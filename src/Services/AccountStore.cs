@@ -3,8 +3,9 @@
  * serialized as JSON inside a small versioned wrapper. Every public method takes a one-permit
  * semaphore, reads the whole file, changes the list in memory and rewrites the whole file. As a
  * result, calls on one instance run one at a time and never interleave a read with another call's
- * write. An unreadable file is renamed aside and treated as an empty list, and each write goes to
- * a temporary file that then replaces the target.
+ * write. A file that cannot be decrypted or parsed is renamed aside and treated as an empty list;
+ * a read error such as a lock held by another process is thrown, so no save can replace the file.
+ * Each write goes to a temporary file that then replaces the target.
  */
 using System.IO;
 using System.Security.Cryptography;
@@ -130,7 +131,7 @@ public sealed class AccountStore
             return model?.Accounts ?? new List<AccountRecord>();
         }
         catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
-                                       or JsonException or IOException)
+                                       or JsonException)
         {
             // Moves the damaged file to a name with a timestamp suffix, overwriting any
             // same-second copy, so the next save starts fresh without destroying the old bytes. A

@@ -45,6 +45,11 @@ public sealed class MainViewModel : ObservableObject
     /// returns while it is missing.
     /// </summary>
     private IBrowserPane? _pane;
+    /// <summary>
+    /// Set once InitializeAsync has read the account table. Until then PersistAsync writes nothing,
+    /// so a failed read (a file locked for a moment) never lets the empty rows replace the table.
+    /// </summary>
+    private bool _loaded;
     private AccountItemViewModel? _selected;
     /// <summary>
     /// Proxy value as of startup or the last settings save. SaveSettingsAsync compares the edited
@@ -284,6 +289,7 @@ public sealed class MainViewModel : ObservableObject
             item.NoteEdited += OnNoteEdited;
             Accounts.Add(item);
         }
+        _loaded = true;
 
         Log($"载入 {Accounts.Count} 个账号　数据目录 {_root}");
         Log(!string.IsNullOrWhiteSpace(_appliedProxy)
@@ -964,7 +970,9 @@ public sealed class MainViewModel : ObservableObject
     private async Task PersistAsync()
     {
         // Rewrites the whole table from the current rows, so any row change needs this call to
-        // survive a restart. Failures are logged, not thrown, so callers carry on.
+        // survive a restart. Failures are logged, not thrown, so callers carry on. Nothing is
+        // written before the table has been read.
+        if (!_loaded) return;
         try { await _store.SaveAsync(Accounts.Select(a => a.ToRecord())); }
         catch (Exception ex) { Log("保存账号表失败：" + ex.Message); }
     }

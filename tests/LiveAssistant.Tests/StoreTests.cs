@@ -56,6 +56,18 @@ public sealed class StoreTests : IDisposable
     }
 
     [Fact]
+    public async Task AccountStore_LockedFile_FailsWithoutLosingAccounts()
+    {
+        var store = new AccountStore(_dir);
+        await store.AddAsync("主号");
+        using (new FileStream(store.FilePath, FileMode.Open, FileAccess.Read, FileShare.None))
+            await Assert.ThrowsAnyAsync<IOException>(() => store.AddAsync("小号"));
+
+        Assert.Equal("主号", Assert.Single(await store.LoadAsync()).Name);
+        Assert.Empty(Directory.GetFiles(_dir, "accounts.dat.bad-*"));
+    }
+
+    [Fact]
     public void CookieStore_SaveThenLoad_KeepsEveryField()
     {
         var path = Path.Combine(_dir, "sub", "a.cookies");
