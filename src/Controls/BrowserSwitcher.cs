@@ -87,6 +87,15 @@ public sealed class BrowserSwitcher : IBrowserPane, IDisposable
             VisibleAccountId = null;
             throw new InvalidOperationException("WebView2 初始化失败（缺 Evergreen Runtime？）：" + ex.Message, ex);
         }
+        // A call for the same account that finished while this one awaited keeps its browser, and
+        // this call's view is dropped instead of replacing it.
+        if (_sessions.TryGetValue(accountId, out var first))
+        {
+            _host.Children.Remove(view);
+            view.Dispose();
+            Show(accountId);
+            return first;
+        }
 
         var core = view.CoreWebView2;
         var session = new AccountSession(core, _root, accountId);
