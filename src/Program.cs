@@ -261,7 +261,7 @@ static class Program {
             using var doc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
                 JsonSerializer.Serialize(new { expression = "document.title", returnByValue = true })));
             // Same lookup as TitleAsync, but any failure here leaves the title empty.
-            var result = doc.RootElement.GetProperty("result"); result = result.GetProperty("value"); title = result.GetString() ?? "";
+            title = doc.RootElement.GetProperty("result").GetProperty("value").GetString() ?? "";
         }
         catch { }
         Log("finalUrl=" + source); Log("title=" + title);
@@ -272,7 +272,7 @@ static class Program {
             // captureBeyondViewport asks for the full page rather than only the visible area.
             using var shot = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Page.captureScreenshot",
                 JsonSerializer.Serialize(new { format = "png", captureBeyondViewport = true })));
-            var np = shot.RootElement; np = np.GetProperty("data"); var b64 = np.GetString() ?? "";
+            var b64 = shot.RootElement.GetProperty("data").GetString() ?? "";
             var bytes = Convert.FromBase64String(b64);
             // Temp already exists because every earlier Log call creates it.
             var png = Path.Combine(Temp, "live-setup.png");
@@ -383,9 +383,7 @@ static class Program {
         {
             using var doc = JsonDocument.Parse(await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate",
                 JsonSerializer.Serialize(new { expression = "document.title", returnByValue = true })));
-            var result = doc.RootElement.GetProperty("result");
-            result = result.GetProperty("value");
-            return result.GetString() ?? "";
+            return doc.RootElement.GetProperty("result").GetProperty("value").GetString() ?? "";
         }
         catch (Exception e) { return "<" + e.Message + ">"; }
     }
@@ -415,7 +413,7 @@ static class Program {
             await core.CallDevToolsProtocolMethodAsync("Runtime.evaluate", evalParams));
         // GetInt32 throws if the value is missing or not a number. That exception reaches Main's
         // catch and gives exit code 1.
-        var result = doc.RootElement.GetProperty("result"); result = result.GetProperty("value"); var value = result.GetInt32();
+        var value = doc.RootElement.GetProperty("result").GetProperty("value").GetInt32();
         Log(value == 42 ? "OK awaitPromise=42" : $"FAIL awaitPromise={value}");
 
         // 2) cookie 往返

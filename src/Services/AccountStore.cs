@@ -130,8 +130,7 @@ public sealed class AccountStore
             // A JSON null document or a null Accounts property both yield an empty list.
             return model?.Accounts ?? new List<AccountRecord>();
         }
-        catch (Exception ex) when (ex is System.Security.Cryptography.CryptographicException
-                                       or JsonException)
+        catch (Exception ex) when (ex is CryptographicException or JsonException)
         {
             // Moves the damaged file to a name with a timestamp suffix, overwriting any
             // same-second copy, so the next save starts fresh without destroying the old bytes. A

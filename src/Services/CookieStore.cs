@@ -26,7 +26,7 @@ public sealed class CookieStore
         var cookies = await core.CookieManager.GetCookiesAsync(Site);
         return cookies.Select(c => new Record(
             c.Name, c.Value, c.Domain, c.Path,
-            c.IsSession ? (DateTimeOffset?)null : c.Expires,
+            c.IsSession ? null : c.Expires,
             c.IsSecure, c.IsHttpOnly)).ToList();
     }
 
