@@ -106,7 +106,7 @@ public sealed class BrowserSwitcher : IBrowserPane, IDisposable
             core.Settings.AreBrowserAcceleratorKeysEnabled = true;
         }
         catch { }
-        core.NavigationCompleted += (_, e) => Raise($"导航完成 {e.HttpStatusCode} {Safe(core.Source)}");
+        core.NavigationCompleted += (_, e) => Raise($"导航完成 {e.HttpStatusCode} {ShortUrl(core.Source)}");
         core.ProcessFailed += (_, e) => Raise($"浏览器进程异常：{e.ProcessFailedKind}");
         core.NewWindowRequested += HandleNewWindowRequested;
 
@@ -196,7 +196,7 @@ public sealed class BrowserSwitcher : IBrowserPane, IDisposable
             // Marking the request handled stops a separate window from opening; an empty URL is
             // logged but not navigated to.
             e.Handled = true;
-            Raise("弹窗 → 本窗口打开 " + Safe(url));
+            Raise("弹窗 → 本窗口打开 " + ShortUrl(url));
             if (!string.IsNullOrWhiteSpace(url)) ((CoreWebView2)sender!).Navigate(url);
         }
         catch { }
@@ -208,6 +208,6 @@ public sealed class BrowserSwitcher : IBrowserPane, IDisposable
     /// A 120-character URL becomes its first 90 characters plus an ellipsis; a null or blank URL
     /// gives an empty string.
     /// </summary>
-    private static string Safe(string? url) =>
+    private static string ShortUrl(string? url) =>
         string.IsNullOrWhiteSpace(url) ? "" : (url.Length <= 90 ? url : url[..90] + "…");
 }

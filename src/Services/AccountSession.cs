@@ -599,8 +599,8 @@ namespace TikTokLiveAssistant.Services
                 // The handler is attached before Navigate so a fast completion cannot be missed;
                 // completion is signalled regardless of success.
                 var nav = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-                void H(object? s, CoreWebView2NavigationCompletedEventArgs e) => nav.TrySetResult();
-                _core.NavigationCompleted += H;
+                void OnNav(object? s, CoreWebView2NavigationCompletedEventArgs e) => nav.TrySetResult();
+                _core.NavigationCompleted += OnNav;
                 try
                 {
                     _core.Navigate(HomeUrl);
@@ -610,7 +610,7 @@ namespace TikTokLiveAssistant.Services
                 }
                 finally
                 {
-                    _core.NavigationCompleted -= H;
+                    _core.NavigationCompleted -= OnNav;
                 }
             }
             catch
@@ -674,14 +674,14 @@ namespace TikTokLiveAssistant.Services
 
                 var nav = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
                 int lastStatus = 0;
-                void H(object? s, CoreWebView2NavigationCompletedEventArgs e)
+                void OnNav(object? s, CoreWebView2NavigationCompletedEventArgs e)
                 {
                     // Stays 0 if no navigation completes; the handler stays attached until the
                     // finally below, so a later navigation during the grab also overwrites it.
                     lastStatus = e.HttpStatusCode;
                     nav.TrySetResult();
                 }
-                _core.NavigationCompleted += H;
+                _core.NavigationCompleted += OnNav;
                 try
                 {
                     _core.Navigate(startUrl);
@@ -696,7 +696,7 @@ namespace TikTokLiveAssistant.Services
                 }
                 finally
                 {
-                    _core.NavigationCompleted -= H;
+                    _core.NavigationCompleted -= OnNav;
                 }
             }
             finally
@@ -711,8 +711,8 @@ namespace TikTokLiveAssistant.Services
             // Callers call Navigate before this, so it waits for the next completion event
             // reported after subscription, whichever navigation raised it.
             var tcs = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
-            void H(object? s, CoreWebView2NavigationCompletedEventArgs e) => tcs.TrySetResult(e.IsSuccess);
-            _core.NavigationCompleted += H;
+            void OnNav(object? s, CoreWebView2NavigationCompletedEventArgs e) => tcs.TrySetResult(e.IsSuccess);
+            _core.NavigationCompleted += OnNav;
             try
             {
                 var t = await Task.WhenAny(tcs.Task, Task.Delay(ms));
@@ -722,7 +722,7 @@ namespace TikTokLiveAssistant.Services
             }
             finally
             {
-                _core.NavigationCompleted -= H;
+                _core.NavigationCompleted -= OnNav;
             }
         }
         /// <summary>当前页地址。</summary>
