@@ -37,7 +37,7 @@ public partial class MainWindow : Window
     {
         InitializeComponent();
         this.Title = BuildInfo.AppTitle;
-        VersionText.Text = "V3.5";
+        VersionText.Text = "V" + BuildInfo.Version;
         if (string.IsNullOrEmpty(BuildInfo.Channel))
         {
             ChannelPill.Visibility = Visibility.Collapsed;

@@ -626,7 +626,7 @@ public sealed class MainViewModel : ObservableObject
             {
                 var session = await _pane.EnsureSessionAsync(acc.Id);
                 var opened = await session.OpenLoginPageAsync();
-                AddressText = "https://www.tiktok.com/login?lang=zh-Hans&from=web";
+                AddressText = AccountSession.LoginUrl;
                 Log(opened
                     ? $"{acc.Name}：未登录，已打开扫码登录页，用手机 TikTok 扫描二维码即可"
                     : $"{acc.Name}：未登录，已打开登录页（没检测到二维码，可能在别的登录方式，手动切一下）");
